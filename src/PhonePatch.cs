@@ -25,7 +25,7 @@ namespace CursedPhoneMod
             {
                 // Keeps a single CursedPhone per phone object.
                 if (__instance.GetComponent<CursedPhone>() == null)
-                    ((Component)__instance).gameObject.AddComponent<CursedPhone>();
+                    __instance.gameObject.AddComponent<CursedPhone>();
             }
             catch (System.Exception e)
             {
@@ -91,7 +91,7 @@ namespace CursedPhoneMod
             _valuable = GetComponent<ValuableObject>() ?? GetComponentInParent<ValuableObject>();
             _impact = GetComponent<PhysGrabObjectImpactDetector>() ?? GetComponentInParent<PhysGrabObjectImpactDetector>();
 
-            CursedPhonePlugin.Log.LogInfo("Phone armed: '" + ((Object)gameObject).name + "' pgo=" + (_pgo != null) + " valuable=" + (_valuable != null) + " impact=" + (_impact != null) + " host=" + SemiFunc.IsMasterClientOrSingleplayer());
+            CursedPhonePlugin.Log.LogInfo("Phone armed: '" + gameObject.name + "' pgo=" + (_pgo != null) + " valuable=" + (_valuable != null) + " impact=" + (_impact != null) + " host=" + SemiFunc.IsMasterClientOrSingleplayer());
 
             ForceValue(_valuable);
             ApplyFragility();
@@ -131,16 +131,16 @@ namespace CursedPhoneMod
             {
                 foreach (Durability d in all)
                 {
-                    if (d != null && ((Object)d).name == want)
+                    if (d != null && d.name == want)
                     {
                         _weakPreset = d;
-                        CursedPhonePlugin.Log.LogInfo("Using durability preset '" + ((Object)d).name + "' fragility=" + d.fragility.ToString() + " durability=" + d.durability.ToString());
+                        CursedPhonePlugin.Log.LogInfo("Using durability preset '" + d.name + "' fragility=" + d.fragility.ToString() + " durability=" + d.durability.ToString());
                         return _weakPreset;
                     }
                 }
             }
             StringBuilder sb = new StringBuilder();
-            foreach (Durability d in all) sb.Append(d != null ? ((Object)d).name : "null").Append("; ");
+            foreach (Durability d in all) sb.Append(d != null ? d.name : "null").Append("; ");
             CursedPhonePlugin.Log.LogWarning("No 'Durability Weak' preset found. Presets present: " + sb);
             return null;
         }
@@ -155,7 +155,7 @@ namespace CursedPhoneMod
             if (!_loggedPreset && _impact != null)
             {
                 _loggedPreset = true;
-                CursedPhonePlugin.Log.LogInfo("Phone durability before: fragility=" + _impact.fragility.ToString() + " durability=" + _impact.durability.ToString() + " preset=" + (_valuable != null && _valuable.durabilityPreset != null ? ((Object)_valuable.durabilityPreset).name : "none"));
+                CursedPhonePlugin.Log.LogInfo("Phone durability before: fragility=" + _impact.fragility.ToString() + " durability=" + _impact.durability.ToString() + " preset=" + (_valuable != null && _valuable.durabilityPreset != null ? _valuable.durabilityPreset.name : "none"));
             }
 
             if (_valuable != null) _valuable.durabilityPreset = preset;
