@@ -134,7 +134,7 @@ namespace CursedPhoneMod
                     if (d != null && d.name == want)
                     {
                         _weakPreset = d;
-                        CursedPhonePlugin.Log.LogInfo("Using durability preset '" + d.name + "' fragility=" + d.fragility.ToString() + " durability=" + d.durability.ToString());
+                        CursedPhonePlugin.Log.LogInfo("Using durability preset '" + d.name + "' fragility=" + d.fragility + " durability=" + d.durability);
                         return _weakPreset;
                     }
                 }
@@ -155,7 +155,7 @@ namespace CursedPhoneMod
             if (!_loggedPreset && _impact != null)
             {
                 _loggedPreset = true;
-                CursedPhonePlugin.Log.LogInfo("Phone durability before: fragility=" + _impact.fragility.ToString() + " durability=" + _impact.durability.ToString() + " preset=" + (_valuable != null && _valuable.durabilityPreset != null ? _valuable.durabilityPreset.name : "none"));
+                CursedPhonePlugin.Log.LogInfo("Phone durability before: fragility=" + _impact.fragility + " durability=" + _impact.durability + " preset=" + (_valuable != null && _valuable.durabilityPreset != null ? _valuable.durabilityPreset.name : "none"));
             }
 
             if (_valuable != null) _valuable.durabilityPreset = preset;
@@ -257,7 +257,7 @@ namespace CursedPhoneMod
             {
                 int spawned = EnemyDirector.instance != null && EnemyDirector.instance.enemiesSpawned != null
                     ? EnemyDirector.instance.enemiesSpawned.Count : -1;
-                CursedPhonePlugin.Log.LogInfo("Lure #" + _lureCount.ToString() + " at " + pos.ToString() + " range " + CursedPhonePlugin.LureRange.Value.ToString() + " (enemies spawned: " + spawned.ToString() + ")");
+                CursedPhonePlugin.Log.LogInfo("Lure #" + _lureCount + " at " + pos + " range " + CursedPhonePlugin.LureRange.Value + " (enemies spawned: " + spawned + ")");
             }
         }
 
