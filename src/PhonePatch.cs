@@ -4,7 +4,6 @@ using UnityEngine;
 
 namespace CursedPhoneMod
 {
-    // ---------------------------------------------------------------- 1. silence the vanilla ring
     [HarmonyPatch(typeof(PhoneValuable), "PhoneRing")]
     internal static class PhoneRingPatch
     {
@@ -56,7 +55,6 @@ namespace CursedPhoneMod
         static void Postfix(ValuableObject __instance) => CursedPhone.ForceValue(__instance);
     }
 
-    // ---------------------------------------------------------------- 2. the phone itself
     internal class CursedPhone : MonoBehaviour
     {
         private PhysGrabObject _pgo;
@@ -112,7 +110,6 @@ namespace CursedPhoneMod
             CursedPhonePlugin.Log.LogInfo("Phone value forced: " + old.ToString("0") + " -> " + value.ToString("0"));
         }
 
-        // ------------------------------------------------ 3. fragility: "Durability Weak+++"
         // The weakest preset found is set on the valuable object, and its fragility and durability
         // are copied onto the impact detector as well.
 
@@ -261,7 +258,6 @@ namespace CursedPhoneMod
             }
         }
 
-        // ---------------------------------------------------------------- 4. break on hard impact
         // Once the phone has been grabbed this forces a break on the configured relative impact
         // speed, whatever it hits.
         private void OnCollisionEnter(Collision c)
