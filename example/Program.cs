@@ -95,8 +95,7 @@ public class Level
     public bool Run(string[] w)
     {
         GameObject phone = w.Length > 1 && int.TryParse(w[1], out int n) && n >= 1 && n <= Phones.Length ? Phones[n - 1] : null;
-        float number = 0f;
-        bool hasNumber = float.TryParse(w.Length > 2 ? w[2] : w.Length > 1 ? w[1] : "", NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+        bool hasNumber = float.TryParse(w.Length > 2 ? w[2] : w.Length > 1 ? w[1] : "", NumberStyles.Float, CultureInfo.InvariantCulture, out float number);
         switch (w[0])
         {
             case "grab" when phone != null && w.Length > 2: Grab(phone, w[2]); break;

@@ -127,7 +127,7 @@ public class EnemyDirector : MonoBehaviour
 
 public class AudioManager : MonoBehaviour
 {
-    public enum AudioType { Default, Ambience, Music }
+    public enum AudioType { Default }
 
     public static AudioManager instance;
     public GameObject AudioDefault;
